@@ -127,7 +127,7 @@ namespace BoschIndego2fhem
                 Console.WriteLine("\nPost Authenticate ...");
 
                 //Rest Client
-                var settings = new RestSharp.RestClient("https://api.indego.iot.bosch-si.com/api/v1/");
+                var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
                 settings.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(BoschIndego2fhem.Properties.Settings.Default.IndegoUser, BoschIndego2fhem.Properties.Settings.Default.IndegoPassword);
                 RestSharp.RestRequest request = new RestSharp.RestRequest("authenticate",RestSharp.Method.POST);
                 //JSon Body
@@ -179,7 +179,7 @@ namespace BoschIndego2fhem
             {
                 Console.WriteLine("\nGet State ...");
                 //REST Client
-                var settings = new RestSharp.RestClient("https://api.indego.iot.bosch-si.com/api/v1/");
+                var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
                 // The path uses the serial number from the last successful login.
                 RestSharp.RestRequest request = new RestSharp.RestRequest(string.Format("alms/{0}/state", m_indegoData.SerialNo), RestSharp.Method.GET);
                 
@@ -240,7 +240,7 @@ namespace BoschIndego2fhem
                 if (authentication)
                 {
                     //Rest Client
-                    var settings = new RestSharp.RestClient("https://api.indego.iot.bosch-si.com/api/v1/");
+                    var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
                     RestSharp.RestRequest request = new RestSharp.RestRequest(string.Format("alms/{0}/state", m_indegoData.SerialNo), RestSharp.Method.PUT);
                     request.AddHeader("x-im-context-id", m_indegoData.ContextID);
                     request.AddJsonBody(new
