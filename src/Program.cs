@@ -150,9 +150,9 @@ namespace BoschIndego2fhem
                 Console.WriteLine("Response Error Message: " + response.ErrorMessage);
 
                 string jsonString = response.Content;
-                // Empty content counts as a failed login. Context id, user id and serial number
-                // keep their previous values.
-                if (jsonString == string.Empty)
+                // A refused login (an HTTP error status) or empty content counts as a failed login.
+                // Context id, user id and serial number keep their previous values.
+                if (jsonString == string.Empty || !response.IsSuccessful)
                     return false;
 
                 dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
@@ -194,9 +194,9 @@ namespace BoschIndego2fhem
                 Console.WriteLine("Response Description: " + response.StatusDescription);
                 Console.WriteLine("Response Error Message: " + response.ErrorMessage);
 
-                // Empty content counts as a failure. The values from the last successful read are
-                // kept.
-                if (jsonString == string.Empty)
+                // A refused read (an HTTP error status) or empty content counts as a failure. The
+                // values from the last successful read are kept.
+                if (jsonString == string.Empty || !response.IsSuccessful)
                     return false;
                 //JSON deserialisieren
                 dynamic data = Newtonsoft.Json.JsonConvert.DeserializeObject(jsonString);
@@ -262,7 +262,7 @@ namespace BoschIndego2fhem
                             Console.WriteLine("Response Description: " + response.StatusDescription);
                             Console.WriteLine("Response Error Message: " + response.ErrorMessage);
 
-                            if (response.ResponseStatus.ToString() == "Completed")
+                            if (response.IsSuccessful)
                             {
                                 Console.WriteLine("CMD Completed!!!");
                                 retVal = true;

@@ -43,6 +43,15 @@ namespace Stubs
             thread.Start();
         }
 
+        /// <summary>
+        /// Every context id given so far stops being valid, as after a context expiry.
+        /// </summary>
+        public void ExpireContexts()
+        {
+            lock (m_contextIds)
+                m_contextIds.Clear();
+        }
+
         private void Handle(HttpListenerContext context)
         {
             HttpListenerRequest request = context.Request;
@@ -53,6 +62,9 @@ namespace Stubs
             {
                 status = Answer(request, requestBody, ref body);
             }
+            // Errors come with a body, as a real server's do.
+            if (status >= 400)
+                body = JsonSerializer.Serialize(new { status = status, message = ((HttpStatusCode)status).ToString() });
             Console.WriteLine(string.Format("Cloud: {0} {1} {2} -> {3}", request.HttpMethod, request.Url.AbsolutePath, requestBody, status));
 
             byte[] data = Encoding.UTF8.GetBytes(body);

@@ -57,12 +57,29 @@ namespace BoschIndego2fhem.Tests
             }
         }
 
-        static private void WaitFor(Func<bool> condition)
+        [Fact]
+        public void ExpiredContextKeepsTheLastReadings()
+        {
+            using (Bridge bridge = new Bridge("secret"))
+            {
+                WaitFor(() => bridge.Fhem.Lines.Contains("set Indego Docked"));
+                bridge.Cloud.ExpireContexts();
+                bridge.Fhem.Lines.Clear();
+
+                // The next pass comes 30 s after the first one, its state read is refused and it
+                // sends the last readings.
+                WaitFor(() => bridge.Fhem.Lines.Any(l => l.StartsWith("setreading Indego RuntimeSessionCharge")), 45);
+                Assert.Contains("set Indego Docked", bridge.Fhem.Lines);
+                Assert.Contains("setreading Indego DeviceStatus 258", bridge.Fhem.Lines);
+            }
+        }
+
+        static private void WaitFor(Func<bool> condition, int seconds = 30)
         {
             Stopwatch watch = Stopwatch.StartNew();
             while (!condition())
             {
-                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "timed out");
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(seconds), "timed out");
                 System.Threading.Thread.Sleep(100);
             }
         }
