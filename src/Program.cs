@@ -127,8 +127,8 @@ namespace BoschIndego2fhem
                 Console.WriteLine("\nPost Authenticate ...");
 
                 //Rest Client
-                var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
-                settings.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(BoschIndego2fhem.Properties.Settings.Default.IndegoUser, BoschIndego2fhem.Properties.Settings.Default.IndegoPassword);
+                var client = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
+                client.Authenticator = new RestSharp.Authenticators.HttpBasicAuthenticator(BoschIndego2fhem.Properties.Settings.Default.IndegoUser, BoschIndego2fhem.Properties.Settings.Default.IndegoPassword);
                 RestSharp.RestRequest request = new RestSharp.RestRequest("authenticate",RestSharp.Method.POST);
                 //JSon Body
                 request.AddJsonBody(new
@@ -142,7 +142,7 @@ namespace BoschIndego2fhem
 
 
                 //Execute
-                var response = settings.Execute(request);
+                var response = client.Execute(request);
 
                 Console.WriteLine("Response Status: " + response.ResponseStatus);
                 Console.WriteLine("Response Description: " + response.StatusDescription);
@@ -179,14 +179,14 @@ namespace BoschIndego2fhem
             {
                 Console.WriteLine("\nGet State ...");
                 //REST Client
-                var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
+                var client = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
                 // The path uses the serial number from the last successful login.
                 RestSharp.RestRequest request = new RestSharp.RestRequest(string.Format("alms/{0}/state", m_indegoData.SerialNo), RestSharp.Method.GET);
                 
                 request.AddHeader("x-im-context-id", m_indegoData.ContextID);
                  
                 //Objekt mit den JSON Daten
-                var response = settings.Execute(request);
+                var response = client.Execute(request);
 
                 string jsonString = response.Content;
                 Console.WriteLine("Content: " + jsonString.ToString());
@@ -240,7 +240,7 @@ namespace BoschIndego2fhem
                 if (authentication)
                 {
                     //Rest Client
-                    var settings = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
+                    var client = new RestSharp.RestClient(BoschIndego2fhem.Properties.Settings.Default.IndegoApiUrl);
                     RestSharp.RestRequest request = new RestSharp.RestRequest(string.Format("alms/{0}/state", m_indegoData.SerialNo), RestSharp.Method.PUT);
                     request.AddHeader("x-im-context-id", m_indegoData.ContextID);
                     request.AddJsonBody(new
@@ -254,7 +254,7 @@ namespace BoschIndego2fhem
                         for (int i = 0; i <= 2; i++)
                         {
                             //JSON Objekt mit den Daten
-                            var response = settings.Execute(request);
+                            var response = client.Execute(request);
 
                             string jsonString = response.Content;
                             Console.WriteLine("Content: " + jsonString.ToString());
