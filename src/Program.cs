@@ -291,13 +291,9 @@ namespace BoschIndego2fhem
         /// </summary>
         public static DateTime ConvertIntDateTime(double d)
         {
-            DateTime retValue = DateTime.MinValue;
-            
             // Adds milliseconds to 1970-01-01 as converted to local time, e.g. 86400000 gives one
             // day after that point. A value of 0 gives the epoch itself.
-            retValue = TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).AddMilliseconds(d);
-
-            return retValue;
+            return TimeZone.CurrentTimeZone.ToLocalTime(new DateTime(1970, 1, 1)).AddMilliseconds(d);
         }
 
         /// <summary>
