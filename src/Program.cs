@@ -350,7 +350,7 @@ namespace BoschIndego2fhem
         public class IndegoData
         {
             private double mowedTimestamp;
-            private double mapTimeStamp;
+            private double mapTimestamp;
 
             public string ContextID { get; set; }
 
@@ -366,15 +366,15 @@ namespace BoschIndego2fhem
             {
                 get
                 {
-                    DateTime retVal = ConvertIntDateTime(mapTimeStamp);
+                    DateTime retVal = ConvertIntDateTime(mowedTimestamp);
                     return retVal.ToShortDateString() + " " + retVal.ToLongTimeString();
                 }
                 set
                 {
                     // If the text is null or not a number, the value is 0, and the getter then
                     // shows the epoch date instead of failing.
-                    if (!Double.TryParse(value, out mapTimeStamp))
-                        mapTimeStamp = 0;
+                    if (!Double.TryParse(value, out mowedTimestamp))
+                        mowedTimestamp = 0;
                 } 
             }
 
@@ -382,15 +382,15 @@ namespace BoschIndego2fhem
             {
                 get
                 {
-                    DateTime retVal = ConvertIntDateTime(mowedTimestamp);
+                    DateTime retVal = ConvertIntDateTime(mapTimestamp);
                     return retVal.ToShortDateString() + " " + retVal.ToLongTimeString();
                 }
                 set
                 {
                     // Same fallback: text that does not parse becomes 0 and is shown as the epoch
                     // date.
-                    if (!Double.TryParse(value, out mowedTimestamp))
-                        mowedTimestamp = 0;
+                    if (!Double.TryParse(value, out mapTimestamp))
+                        mapTimestamp = 0;
                 } 
             }
 
